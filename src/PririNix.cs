@@ -171,7 +171,7 @@ namespace PririNix
         public const int MinSmoothnessMs = 20; public const int MaxSmoothnessMs = 200;
         public const double MaxAcceleration = 2.0; public const double MaxInertia = 2.0;
 
-        private const double LegacyDistanceScale = 2.0;
+        internal const double LegacyDistanceScale = 2.0;
     }
 
     /// <summary>

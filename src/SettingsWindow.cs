@@ -52,11 +52,11 @@ namespace PririNix
         public SettingsWindow(SmoothScrollSettings global,
                               Dictionary<string, AppSpecificConfig> apps,
                               bool smoothOnlyInSelectedApps,
-                              bool isPro, string proEmail, string version, string initialSection = "general")
+                              bool isPro, string storedEmail, string appVersion, string initialSection = "general")
         {
             _isPro = isPro;
-            _proEmail = proEmail ?? "";
-            _version = version ?? "";
+            _proEmail = storedEmail ?? "";
+            _version = appVersion ?? "";
             _initialSection = initialSection;
             // Settings are deep-copied so edits here never touch the caller's objects; the results
             // are read back from these properties.
