@@ -33,7 +33,13 @@ namespace PririNix
         private static string ComputeLegacyFingerprint()
         {
             string machineName = Environment.MachineName;
-            string userSID     = WindowsIdentity.GetCurrent().User.Value;
+            // Read like the ProductId below: a host that can't tell the SID leaves it empty.
+            string userSID     = "";
+            try
+            {
+                userSID = WindowsIdentity.GetCurrent().User?.Value ?? "";
+            }
+            catch { }
             // Stays empty when the key or value is missing or unreadable, so a hash is still
             // produced.
             string productId   = "";

@@ -39,6 +39,14 @@ namespace PririNix
         {
             ApiUrl = "https://auth.licensing.example/activate";
             DeactivateUrl = "https://auth.licensing.example/deactivate";
+            // PRIRINIX_LICENSE_URL, a server's base address, points both at another license server
+            // (a local one where the built-in host can't be reached).
+            string server = Environment.GetEnvironmentVariable("PRIRINIX_LICENSE_URL");
+            if (!string.IsNullOrEmpty(server))
+            {
+                ApiUrl = server.TrimEnd('/') + "/activate";
+                DeactivateUrl = server.TrimEnd('/') + "/deactivate";
+            }
 
             // With PostAsync's default completion option, the body is buffered within this timeout
             // too.

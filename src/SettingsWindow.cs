@@ -97,11 +97,16 @@ namespace PririNix
             Theme.SizeFixedClientToDpi(this, BaseWidth, BaseHeight, DeviceDpi);
         }
 
+#if !MONO_WINFORMS
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
             Theme.SizeFixedClientToDpi(this, BaseWidth, BaseHeight, e.DeviceDpiNew);
         }
+#else
+        // Mono's WinForms has no per-monitor DPI (no DpiChanged, no DeviceDpi): its windows are at 96.
+        private new int DeviceDpi => 96;
+#endif
 
         protected override void OnResizeEnd(EventArgs e)
         {

@@ -66,12 +66,13 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private readonly TextBox _log;
+        private readonly RichTextBox _log;
         private readonly TextBox _pageMessage;
 
         public WebView2()
         {
-            _log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill };
+            // A RichTextBox: Mono docks a multiline TextBox at one line's height.
+            _log = new RichTextBox { ReadOnly = true, WordWrap = false, Dock = DockStyle.Fill };
             _pageMessage = new TextBox { Dock = DockStyle.Bottom };
             _pageMessage.KeyDown += OnPageMessageKeyDown;
             // Added last, so it docks first and the log fills what is left above it.
