@@ -45,6 +45,8 @@ namespace PririNix.Tests
 
                 Item(tray, "Exit").PerformClick();
                 Assert.Null(TestSupport.Get<NotifyIcon>(tray, "trayIcon"));
+                // Takes the quit message Exit posted, which would end the next test's windows.
+                Application.DoEvents();
             }
         }
 
