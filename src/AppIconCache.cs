@@ -45,7 +45,8 @@ namespace PririNix
             catch { }
             // The fallback is scaled too, so every cached bitmap is size×size.
             if (made == null)
-                made = new Bitmap(SystemIcons.Application.ToBitmap(), new Size(size, size));
+                using (Bitmap generic = SystemIcons.Application.ToBitmap())
+                    made = new Bitmap(generic, new Size(size, size));
 
             lock (_lock)
             {
@@ -68,7 +69,8 @@ namespace PririNix
             // result is then cached under this path.
             try { made = ExtractBitmap(exePath, size); } catch { }
             if (made == null)
-                made = new Bitmap(SystemIcons.Application.ToBitmap(), new Size(size, size));
+                using (Bitmap generic = SystemIcons.Application.ToBitmap())
+                    made = new Bitmap(generic, new Size(size, size));
 
             lock (_lock)
             {

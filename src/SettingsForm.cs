@@ -355,7 +355,7 @@ namespace PririNix
             };
             var colAppName = new DataGridViewTextBoxColumn { Name = "AppName", HeaderText = "Application (.exe)", FillWeight = 55, ReadOnly = true };
             var colExclude = new DataGridViewCheckBoxColumn { Name = "Exclude", HeaderText = "Exclude All", FillWeight = 20 };
-            var colCustomSmooth = new DataGridViewButtonColumn { Name = "CustomSmoothing", HeaderText = "Smoothing Profile", FillWeight = 25, Text = "Configure...", UseColumnTextForButtonValue = true };
+            var colCustomSmooth = new DataGridViewButtonColumn { Name = "CustomSmoothing", HeaderText = "Smoothing Profile", FillWeight = 25, Text = "Configure...", UseColumnTextForButtonValue = false };
             dgvAppConfigs.Columns.AddRange(new DataGridViewColumn[] { colAppName, colExclude, colCustomSmooth });
             dgvAppConfigs.CellContentClick += DgvAppConfigs_CellContentClick;
 

@@ -132,7 +132,8 @@ namespace PririNix
                 // size.
                 using (Icon icon = GetAppIcon())
                 using (Icon sized = new Icon(icon, new Size(size, size)))
-                using (Bitmap bmp = new Bitmap(sized.ToBitmap(), new Size(size, size)))
+                using (Bitmap unscaled = sized.ToBitmap())
+                using (Bitmap bmp = new Bitmap(unscaled, new Size(size, size)))
                 using (MemoryStream ms = new MemoryStream())
                 {
                     bmp.Save(ms, ImageFormat.Png);

@@ -148,7 +148,9 @@ namespace PririNix
                         trayIcon.Dispose();
                         trayIcon = null;
                     }
-                    Application.Exit();
+                    // The message loop only starts in Program.Main once this constructor returns,
+                    // so Application.Exit here would leave it running with no icon to close it.
+                    Environment.Exit(1);
                 }
             }
         }
