@@ -6,10 +6,7 @@ using System.Collections.Generic;
 using System.Drawing; 
 using PririNix.Properties;
 using System.Threading.Tasks; 
-using System.Net.Http; 
-using System.Runtime.InteropServices; 
 using System.Diagnostics; 
-using System.Security.Cryptography;
 using System.Linq;
 
 
@@ -33,7 +30,7 @@ namespace PririNix
         // at startup.
         private const int StartupCheckIfOlderThanDays = 15;
 
-        // Seat-bound PRO validity window (matches spec Section 5.1):
+        // Seat-bound PRO validity window:
         //   day  0 - 14: validated silently (no UI, no state change)
         //   day 15 - 22: UI alert on each startup/manual check; PRO still active
         //   day  >22:   auto-switch to Free; the stored key stays, and a future
@@ -109,7 +106,7 @@ namespace PririNix
                 scrollService.Start(); 
 
                 trayIcon.DoubleClick += OnTrayIconDoubleClick;
-                trayIcon.BalloonTipClicked += OnUpdateBalloonClicked;
+                trayIcon.BalloonTipClicked += OnBalloonClicked;
                 trayIcon.BalloonTipClosed += OnBalloonClosed;
                 // Must come before any balloon. ShowTrayBalloon does nothing while the icon is
                 // hidden, so the notices below depend on this order.
@@ -222,7 +219,7 @@ namespace PririNix
 
         private void InitializeContextMenu()
         {
-            var menu = trayIcon.ContextMenuStrip!;
+            var menu = trayIcon.ContextMenuStrip;
             menu.Items.Clear();
             // The menu is cleared above, so the preset list is rebuilt to match the new items
             // instead of holding stale ones.
@@ -876,7 +873,7 @@ namespace PririNix
             trayIcon.ShowBalloonTip(timeoutMs, title, text, icon);
         }
 
-        // Tells an existing install once (spec Section 4) that the scroll engine
+        // Tells an existing install once that the scroll engine
         // was rebuilt and its main scroll settings were reset. Runs only when the
         // service had to reset the global profile during this update.
         private void ShowEngineUpgradeNotice()
@@ -894,7 +891,7 @@ namespace PririNix
 
         // One handler serves every balloon's click target, so the update, engine
         // notice and device-limit notice each open the right place.
-        private void OnUpdateBalloonClicked(object? sender, EventArgs e)
+        private void OnBalloonClicked(object? sender, EventArgs e)
         {
             // Checked in this order: update, engine notice, device limit. At most one is acted on,
             // since ShowTrayBalloon leaves only one flag set.
@@ -941,7 +938,7 @@ namespace PririNix
                 if (trayIcon != null)
                 {
                     // Unhooked before disposal so no balloon event reaches a torn-down context.
-                    trayIcon.BalloonTipClicked -= OnUpdateBalloonClicked;
+                    trayIcon.BalloonTipClicked -= OnBalloonClicked;
                     trayIcon.BalloonTipClosed -= OnBalloonClosed;
                     trayIcon.Visible = false;
                     trayIcon.Dispose();
