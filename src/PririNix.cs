@@ -1,18 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Timers;
-using System.Windows.Forms;
-using System.Drawing;
-using Microsoft.Win32;
-using System.Linq;
-using Newtonsoft.Json;
-using WindowsPoint = System.Drawing.Point;
-using WindowsRectangle = System.Drawing.Rectangle;
-using System.Drawing.Drawing2D;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace PririNix
 {
@@ -97,7 +84,7 @@ namespace PririNix
             // Example: AnimationSpeed 2 and ScrollMultiplier 1.5 give 2 × 1.5 × 2.0 = 6.0. If
             // either factor is 0, the result clamps up to MinDistance, 0.5.
             DistancePerNotch =
-                Clamp(AnimationSpeed * ScrollMultiplier * 2.0, MinDistance, MaxDistance);
+                Clamp(AnimationSpeed * ScrollMultiplier * LegacyDistanceScale, MinDistance, MaxDistance);
             // Example: 10 steps × 15 ms = 150 ms. 40 × 10 = 400 is cut to 200.
             SmoothnessMs = (int)Clamp(Steps * StepDelay, MinSmoothnessMs, MaxSmoothnessMs);
             Acceleration = Clamp(Acceleration, 0, MaxAcceleration);
