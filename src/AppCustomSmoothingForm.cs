@@ -51,37 +51,37 @@ namespace PririNix
             this.MaximizeBox = false; this.MinimizeBox = false; this.ShowInTaskbar = false;
             this.Padding = new Padding(15); 
             this.BackColor = SystemColors.Window;
-            // sp is the row pitch: the 23-pixel control height plus a 12-pixel gap, giving 35
-            // pixels per row. Labels sit 3 pixels lower so their text lines up with the input
-            // boxes.
-            int lblX = 15; int confX = 190; int currY = 20; int conH = 23; int sp = conH + 12;
-            int numSteps_W = 80; int helperLblX = confX + numSteps_W + 8; int combo_W = 200;
+            // verticalSpacingBetweenRows is the row pitch: the 23-pixel control height plus a
+            // 12-pixel gap, giving 35 pixels per row. Labels sit 3 pixels lower so their text lines
+            // up with the input boxes.
+            int labelXStart = 15; int controlLeft = 190; int currentY = 20; int comboBoxHeight = 23; int verticalSpacingBetweenRows = comboBoxHeight + 12;
+            int numControlWidth = 80; int descriptionXStart = controlLeft + numControlWidth + 8; int inputControlWidth = 200;
 
-            var lblSteps = new Label{Text="Smoothness (Steps):",Location=new Point(lblX,currY+3),AutoSize=true}; 
-            numSteps=new NumericUpDown{Location=new Point(confX,currY),Width=numSteps_W,Minimum=1,Maximum=100,Height=conH}; 
-            var lblStepsHelp = new Label{Text="More steps = smoother glide.",Location=new Point(helperLblX,currY+3),AutoSize=true,ForeColor=SystemColors.GrayText}; currY+=sp;
+            var lblSteps = new Label{Text="Smoothness (Steps):",Location=new Point(labelXStart,currentY+3),AutoSize=true}; 
+            numSteps=new NumericUpDown{Location=new Point(controlLeft,currentY),Width=numControlWidth,Minimum=1,Maximum=100,Height=comboBoxHeight}; 
+            var lblStepsHelp = new Label{Text="More steps = smoother glide.",Location=new Point(descriptionXStart,currentY+3),AutoSize=true,ForeColor=SystemColors.GrayText}; currentY+=verticalSpacingBetweenRows;
             
-            var lblDelay=new Label{Text="Update Rate (ms):",Location=new Point(lblX,currY+3),AutoSize=true}; 
-            numStepDelay=new NumericUpDown{Location=new Point(confX,currY),Width=numSteps_W,Minimum=1,Maximum=100,Height=conH}; 
-            var lblDelayHelp = new Label{Text="Lower = higher FPS.",Location=new Point(helperLblX,currY+3),AutoSize=true,ForeColor=SystemColors.GrayText}; currY+=sp;
+            var lblDelay=new Label{Text="Update Rate (ms):",Location=new Point(labelXStart,currentY+3),AutoSize=true}; 
+            numStepDelay=new NumericUpDown{Location=new Point(controlLeft,currentY),Width=numControlWidth,Minimum=1,Maximum=100,Height=comboBoxHeight}; 
+            var lblDelayHelp = new Label{Text="Lower = higher FPS.",Location=new Point(descriptionXStart,currentY+3),AutoSize=true,ForeColor=SystemColors.GrayText}; currentY+=verticalSpacingBetweenRows;
 
-            var lblMulti=new Label{Text="Scroll Distance:",Location=new Point(lblX,currY+3),AutoSize=true}; 
-            numScrollMultiplier=new NumericUpDown{Location=new Point(confX,currY),Width=numSteps_W,DecimalPlaces=1,Increment=0.1m,Minimum=0.1m,Maximum=10.0m,Height=conH}; 
-            var lblMultiHelp = new Label{Text="Overall lines per tick.",Location=new Point(helperLblX,currY+3),AutoSize=true,ForeColor=SystemColors.GrayText}; currY+=sp;
+            var lblMulti=new Label{Text="Scroll Distance:",Location=new Point(labelXStart,currentY+3),AutoSize=true}; 
+            numScrollMultiplier=new NumericUpDown{Location=new Point(controlLeft,currentY),Width=numControlWidth,DecimalPlaces=1,Increment=0.1m,Minimum=0.1m,Maximum=10.0m,Height=comboBoxHeight}; 
+            var lblMultiHelp = new Label{Text="Overall lines per tick.",Location=new Point(descriptionXStart,currentY+3),AutoSize=true,ForeColor=SystemColors.GrayText}; currentY+=verticalSpacingBetweenRows;
 
-            var lblSpeed=new Label{Text="Animation Speed:",Location=new Point(lblX,currY+3),AutoSize=true}; 
-            numAnimationSpeed=new NumericUpDown{Location=new Point(confX,currY),Width=numSteps_W,DecimalPlaces=1,Increment=0.1m,Minimum=0.1m,Maximum=10.0m,Height=conH}; 
-            var lblSpeedHelp = new Label{Text="Responsiveness.",Location=new Point(helperLblX,currY+3),AutoSize=true,ForeColor=SystemColors.GrayText}; currY+=sp;
+            var lblSpeed=new Label{Text="Animation Speed:",Location=new Point(labelXStart,currentY+3),AutoSize=true}; 
+            numAnimationSpeed=new NumericUpDown{Location=new Point(controlLeft,currentY),Width=numControlWidth,DecimalPlaces=1,Increment=0.1m,Minimum=0.1m,Maximum=10.0m,Height=comboBoxHeight}; 
+            var lblSpeedHelp = new Label{Text="Responsiveness.",Location=new Point(descriptionXStart,currentY+3),AutoSize=true,ForeColor=SystemColors.GrayText}; currentY+=verticalSpacingBetweenRows;
 
-            var lblEasing=new Label{Text="Easing Algorithm:",Location=new Point(lblX,currY+3),AutoSize=true}; 
-            cmbEasing=new ComboBox{Location=new Point(confX,currY),Width=combo_W,DropDownStyle=ComboBoxStyle.DropDownList,Height=conH}; 
+            var lblEasing=new Label{Text="Easing Algorithm:",Location=new Point(labelXStart,currentY+3),AutoSize=true}; 
+            cmbEasing=new ComboBox{Location=new Point(controlLeft,currentY),Width=inputControlWidth,DropDownStyle=ComboBoxStyle.DropDownList,Height=comboBoxHeight}; 
             // Options are added only when the list is non-null and non-empty; an empty combo box
             // is handled by the fallbacks in load and save.
             if(_easingOptionsRef!=null && _easingOptionsRef.Length > 0)cmbEasing.Items.AddRange(_easingOptionsRef); 
-            currY+=sp; currY+=10;
+            currentY+=verticalSpacingBetweenRows; currentY+=10;
             
-            btnOKAppSettings=new Button{Text="OK",DialogResult=DialogResult.OK,Location=new Point(ClientSize.Width-100-15,currY),Width=100,Height=30,BackColor=Color.FromArgb(0,122,204),ForeColor=Color.White,FlatStyle=FlatStyle.Flat}; 
-            btnCancelAppSettings=new Button{Text="Cancel",DialogResult=DialogResult.Cancel,Location=new Point(ClientSize.Width-100-15-100-5,currY),Width=100,Height=30,FlatStyle=FlatStyle.Flat}; 
+            btnOKAppSettings=new Button{Text="OK",DialogResult=DialogResult.OK,Location=new Point(ClientSize.Width-100-15,currentY),Width=100,Height=30,BackColor=Color.FromArgb(0,122,204),ForeColor=Color.White,FlatStyle=FlatStyle.Flat}; 
+            btnCancelAppSettings=new Button{Text="Cancel",DialogResult=DialogResult.Cancel,Location=new Point(ClientSize.Width-100-15-100-5,currentY),Width=100,Height=30,FlatStyle=FlatStyle.Flat}; 
             
             this.AcceptButton=btnOKAppSettings; this.CancelButton=btnCancelAppSettings; 
             // The save runs in the OK click handler, before the dialog closes with
@@ -91,21 +91,21 @@ namespace PririNix
             this.Controls.AddRange(new Control[]{ lblSteps, numSteps, lblStepsHelp, lblDelay, numStepDelay, lblDelayHelp, lblMulti, numScrollMultiplier, lblMultiHelp, lblSpeed, numAnimationSpeed, lblSpeedHelp, lblEasing, cmbEasing, btnOKAppSettings, btnCancelAppSettings });
             // StyleControl runs after AddRange, so it reaches every control in this.Controls,
             // including the labels and buttons.
-            foreach (Control con in this.Controls) StyleControl(con);
+            foreach (Control ctl in this.Controls) StyleControl(ctl);
         }
 
         private void StyleControl(Control ctl) {
             ctl.Font = new Font("Segoe UI", 9F); 
-            if (ctl is NumericUpDown cN)
+            if (ctl is NumericUpDown nud)
             {
-                cN.BackColor = SystemColors.Window; 
-                cN.ForeColor = SystemColors.ControlText;
+                nud.BackColor = SystemColors.Window; 
+                nud.ForeColor = SystemColors.ControlText;
             }
-            else if (ctl is ComboBox cC)
+            else if (ctl is ComboBox cb)
             {
-                cC.BackColor = SystemColors.Window; 
-                cC.ForeColor = SystemColors.ControlText; 
-                cC.FlatStyle = FlatStyle.System;
+                cb.BackColor = SystemColors.Window; 
+                cb.ForeColor = SystemColors.ControlText; 
+                cb.FlatStyle = FlatStyle.System;
             }
         }
         private void LoadAppSettingsToUI() {

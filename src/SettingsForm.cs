@@ -457,7 +457,7 @@ namespace PririNix
             // "Custom" is undone as well.
             if (!_isProActivated && (cmbPresets.SelectedItem as Preset)?.Name != "Gentle Free")
             {
-                int gentleFreeIdx = _availableGlobalPresets.FindIndex(lambdaPresetItem => lambdaPresetItem.Name == "Gentle Free");
+                int gentleFreeIdx = _availableGlobalPresets.FindIndex(p => p.Name == "Gentle Free");
                 // Switching a free user back to "Gentle Free" unhooks this handler and sets the
                 // guard flag so the forced selection does not re-enter here. It then clamps the
                 // current settings to the free limits and refreshes the controls without touching
@@ -485,7 +485,7 @@ namespace PririNix
             // For free users every change is clamped back to the free limits and the controls are
             // reloaded. The flag stops the reload from re-entering this handler.
             if (!_isProActivated) { _isApplyingPreset = true; CurrentGlobalSettings.ClampToFreeTierLimits(); LoadGlobalSettingsToUI(); _isApplyingPreset = false; return; }
-            int customPresetIndex = _availableGlobalPresets.FindIndex(lambdaPresetItem => lambdaPresetItem.Name == "Custom");
+            int customPresetIndex = _availableGlobalPresets.FindIndex(p => p.Name == "Custom");
             if (cmbPresets.SelectedIndex != customPresetIndex)
             {
                 var currentSelectedPreset = cmbPresets.SelectedItem as Preset;
@@ -558,7 +558,7 @@ namespace PririNix
             // such preset, the current values are clamped instead.
             if (!_isProActivated)
             {
-                var gentleFreePreset = _availableGlobalPresets.FirstOrDefault(lambdaPresetItem => lambdaPresetItem.Name == "Gentle Free");
+                var gentleFreePreset = _availableGlobalPresets.FirstOrDefault(p => p.Name == "Gentle Free");
                 if (gentleFreePreset?.Settings != null)
                 {
                     CurrentGlobalSettings.Steps = gentleFreePreset.Settings.Steps; CurrentGlobalSettings.StepDelay = gentleFreePreset.Settings.StepDelay; CurrentGlobalSettings.ScrollMultiplier = gentleFreePreset.Settings.ScrollMultiplier; CurrentGlobalSettings.AnimationSpeed = gentleFreePreset.Settings.AnimationSpeed; CurrentGlobalSettings.Easing = gentleFreePreset.Settings.Easing; CurrentGlobalSettings.UseNativeZoomOnCtrlScroll = gentleFreePreset.Settings.UseNativeZoomOnCtrlScroll;

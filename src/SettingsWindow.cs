@@ -164,7 +164,7 @@ namespace PririNix
                     // The process scan runs off the UI thread and is marshalled back with
                     // BeginInvoke; the disposed and handle checks, plus the empty catch, cover the
                     // window closing while the scan runs.
-                    case "listRunningApps": Task.Run(() => { var _l = RunningAppsProvider.List().Select(r => new { exe = r.Exe, title = r.Title, icon = r.IconDataUri }).ToList(); try { if (!IsDisposed && IsHandleCreated) BeginInvoke((Action)(() => { if (!IsDisposed) Send(new { type = "runningApps", payload = _l }); })); } catch (Exception) { } }); break;
+                    case "listRunningApps": Task.Run(() => { var runningApps = RunningAppsProvider.List().Select(r => new { exe = r.Exe, title = r.Title, icon = r.IconDataUri }).ToList(); try { if (!IsDisposed && IsHandleCreated) BeginInvoke((Action)(() => { if (!IsDisposed) Send(new { type = "runningApps", payload = runningApps }); })); } catch (Exception) { } }); break;
                     case "browseExe": BrowseExe(); break;
                     case "addApp": AddApp((string)msg["exe"]); break;
                     case "removeApp": RemoveApp((string)msg["exe"]); break;
@@ -184,7 +184,6 @@ namespace PririNix
             {
                 // never let a bad page message crash the app
             }
-            await Task.CompletedTask;
         }
 
         /// <summary>Runs the sign-out hook; closes on success, otherwise reports the error to the page.</summary>
